@@ -662,7 +662,7 @@ namespace DragonSmoothMonitor
 
         private string PostJson(string path, object payload, string token, out HttpStatusCode status)
         {
-            const string ServiceBaseUrl = "https://monitor.example";
+            string ServiceBaseUrl = Environment.GetEnvironmentVariable("DRAGON_SMOOTH_CLOUD_URL") ?? "https://monitor.example";
             var body = Encoding.UTF8.GetBytes(_json.Serialize(payload));
             var req = (HttpWebRequest)WebRequest.Create(ServiceBaseUrl.TrimEnd('/') + path);
             req.Method = "POST"; req.ContentType = "application/json"; req.Accept = "application/json"; req.Timeout = 10000; req.ReadWriteTimeout = 10000;

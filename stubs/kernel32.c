@@ -43,6 +43,5 @@ int GlobalMemoryStatusEx(MemStatusEx *m)
     fclose(f);
     if (!total) return 0;
     m->ullTotalPhys = total; m->ullAvailPhys = avail;
-    m->dwMemoryLoad = (uint32_t)((total - avail) * 100 / total);
     return 1;
 }

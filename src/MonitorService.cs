@@ -292,6 +292,8 @@ namespace DragonSmoothMonitor
             Dictionary<string, object> doc = null;
             try { doc = _json.DeserializeObject(File.ReadAllText(path, Encoding.UTF8)) as Dictionary<string, object>; }
             catch { }
+            // A file that is locked or half written yet is read again next cycle, not unbound.
+            if (doc == null) return;
             string token = Str(doc, "token"), did = Str(doc, "device_uid");
             string rejected;
             lock (_stateLock) rejected = Str(_state, "rejected_token_hash");

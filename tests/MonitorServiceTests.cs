@@ -162,10 +162,12 @@ namespace DragonSmoothMonitor
         }
 
         [Fact]
-        public void AccountWithoutTokenUnbinds()
+        public void HalfWrittenAccountStaysBoundAndOneWithoutTokenUnbinds()
         {
             StartBound("tok-A");
-            WaitFor(() => (bool)Health()["account_bound"], 10);
+            WaitFor(() => Sent("/api/desktop/heartbeat").Count > 0, 10);
+            File.WriteAllText(Account, "{\"token\":\"tok-A\",\"dev");
+            WaitFor(() => Sent("/api/desktop/heartbeat").Count > 1, 15);
             WriteAccount(null);
             WaitFor(() => !(bool)Health()["account_bound"], 15);
         }

@@ -409,7 +409,7 @@ namespace DragonSmoothMonitor
                 // interval is possible.
                 if (_prevTotal != 0 && t > _prevTotal)
                 {
-                    double dt = (double)(t - _prevTotal), di = (double)(i - _prevIdle);
+                    double dt = t - _prevTotal, di = i - _prevIdle;
                     // Example: 1000 total ticks with 250 idle gives (1000-250)*100/1000 = 75.0;
                     // the result is clamped to 0..100 and rounded to one decimal.
                     pct = Math.Round(Math.Max(0, Math.Min(100, (dt - di) * 100.0 / dt)), 1);
@@ -430,7 +430,7 @@ namespace DragonSmoothMonitor
                 // The API requires dwLength to be set before the call; a zero total is treated as
                 // failure to avoid dividing by zero.
                 if (!GlobalMemoryStatusEx(ref m) || m.ullTotalPhys == 0) return false;
-                double total = (double)m.ullTotalPhys, avail = (double)m.ullAvailPhys;
+                double total = m.ullTotalPhys, avail = m.ullAvailPhys;
                 totalGb = Math.Round(total / (1024.0*1024*1024), 2);
                 // Example: 16 GiB total with 4 GiB available gives total 16.0, used 12.0 and 75.0
                 // percent.

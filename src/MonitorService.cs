@@ -555,13 +555,12 @@ namespace DragonSmoothMonitor
                         var vals = new List<Tuple<int,double>>();
                         foreach (ManagementObject o in s.Get())
                         {
-                            string name = Convert.ToString(o["Name"] ?? "");
+                            string name = Convert.ToString(o["Name"] ?? "").ToLowerInvariant();
                             double v;
                             if (!double.TryParse(Convert.ToString(o["Value"]), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v)) continue;
-                            string nm = name.ToLowerInvariant();
                             // Rank 0 is a "CPU Package" sensor, rank 1 any other CPU or core
                             // sensor; other sensors are ignored.
-                            int rank = nm.Contains("cpu package") ? 0 : ((nm.Contains("cpu") || nm.Contains("core")) ? 1 : 5);
+                            int rank = name.Contains("cpu package") ? 0 : ((name.Contains("cpu") || name.Contains("core")) ? 1 : 5);
                             // Readings outside 0..150 °C are discarded as implausible.
                             if (rank < 5 && v > 0 && v < 150) vals.Add(Tuple.Create(rank, v));
                         }

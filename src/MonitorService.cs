@@ -663,9 +663,9 @@ namespace DragonSmoothMonitor
 
         private string PostJson(string path, object payload, string token, out HttpStatusCode status)
         {
-            string ServiceBaseUrl = Environment.GetEnvironmentVariable("DRAGON_SMOOTH_CLOUD_URL") ?? "https://monitor.example";
+            string serviceBaseUrl = Environment.GetEnvironmentVariable("DRAGON_SMOOTH_CLOUD_URL") ?? "https://monitor.example";
             var body = Encoding.UTF8.GetBytes(_json.Serialize(payload));
-            var req = (HttpWebRequest)WebRequest.Create(ServiceBaseUrl.TrimEnd('/') + path);
+            var req = (HttpWebRequest)WebRequest.Create(serviceBaseUrl.TrimEnd('/') + path);
             req.Method = "POST"; req.ContentType = "application/json"; req.Accept = "application/json"; req.Timeout = 10000; req.ReadWriteTimeout = 10000;
             req.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
             req.ContentLength = body.Length;

@@ -526,8 +526,8 @@ namespace DragonSmoothMonitor
             util = temp = null;
             try
             {
-                var p = new ProcessStartInfo("nvidia-smi", "--query-gpu=utilization.gpu,temperature.gpu --format=csv,noheader,nounits") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
-                using (var proc = Process.Start(p))
+                var psi = new ProcessStartInfo("nvidia-smi", "--query-gpu=utilization.gpu,temperature.gpu --format=csv,noheader,nounits") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
+                using (var proc = Process.Start(psi))
                 {
                     if (proc == null) return;
                     var output = proc.StandardOutput.ReadToEnd();
